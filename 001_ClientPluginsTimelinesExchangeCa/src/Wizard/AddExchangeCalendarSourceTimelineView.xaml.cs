@@ -1,0 +1,22 @@
+using System.Windows;
+using System.Windows.Controls;
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
+{
+    /// <summary>
+    /// Interaction logic for AddExchangeCalendarSourceTimelineView.xaml
+    /// </summary>
+    public partial class AddExchangeCalendarSourceTimelineView : ViewControl
+    {
+        /// <summary>
+        /// Loads the XAML layout; all connection and validation logic lives in the view model.
+        /// </summary>
+        public AddExchangeCalendarSourceTimelineView()
+        {
+            InitializeComponent();
+        }
+
+        
+    }
+}

@@ -1,0 +1,14 @@
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.Socket
+{
+    public class SocketStatusProvider : IApplicationStatusProvider
+    {
+        public ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle)
+        {
+            return DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId)
+                ? ApplicationStatus.Private
+                : ApplicationStatus.Public;
+        }
+    }
+}
