@@ -22,6 +22,19 @@ namespace Plugins.AutoDeskInventor
 			return string.Equals(application.ProcessName, @"InventorSE", StringComparison.OrdinalIgnoreCase);
 		}
 
+		protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+		{
+			try
+			{
+				return GetDocumentInfoFromINVENTOR();
+			}
+			catch (COMException e) when ((uint)e.ErrorCode == ServerCallRetryLater)
+			{
+				// Inventor is busy; no document this time.
+				return null;
+			}
+		}
+
 		private DocumentInfo GetDocumentInfoFromINVENTOR()
 		{
 			DocumentInfo retVal = null;
