@@ -155,3 +155,174 @@ namespace Finkit.ManicTime.Shared
         public const string WEBSITE = "web";
     }
 }
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class ThreadHelper
+    {
+        /// <summary>Runs the work on a pool thread; what it throws is logged.</summary>
+        public static void QueueUserWorkItem(Action work)
+        {
+            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    work();
+                }
+                catch (Exception e)
+                {
+                    Logging.ApplicationLog.WriteError(e);
+                }
+            });
+        }
+    }
+
+    /// <summary>Colours are ints: 0xRRGGBB, or 0xAARRGGBB where the alpha is given.</summary>
+    public static class ColorHelper
+    {
+        public static int RgbValuesToColor(int red, int green, int blue)
+        {
+            return (red << 16) | (green << 8) | blue;
+        }
+
+        /// <summary>"#rrggbb" as 0xRRGGBB.</summary>
+        public static int ToRgb(string color)
+        {
+            return Convert.ToInt32(color.TrimStart('#'), 16) & 0xFFFFFF;
+        }
+
+        /// <summary>"#rrggbb" as an opaque 0xAARRGGBB.</summary>
+        public static int ToArgb(string color)
+        {
+            return unchecked((int)0xFF000000) | ToRgb(color);
+        }
+    }
+
+    public static class EnumerableHelper
+    {
+        public static void Each<T>(IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Common
+{
+    public interface ITranslator
+    {
+        string GetTranslation(string key);
+    }
+
+    /// <summary>The current language's texts; here there are none, so a key reads as itself.</summary>
+    public class Translation
+    {
+        public static Translation Current { get; } = new Translation();
+
+        public string this[string key] => key;
+    }
+
+    public static class WebTopics
+    {
+        public const string HelpAddExchangeTimeline = "timelines/add-exchange-calendar";
+        public const string HelpAddGoogleTimeline = "timelines/add-google-calendar";
+        public const string HelpAddOutlookTimeline = "timelines/add-outlook-calendar";
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour picked from the text, the same for the same text.</summary>
+        public static int GetRandomColor(string text)
+        {
+            uint hash = 2166136261;
+            foreach (var c in text)
+                hash = (hash ^ c) * 16777619;
+            return (int)(hash & 0xFFFFFF);
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Common.Localization
+{
+    public class Translator : Common.ITranslator
+    {
+        public string GetTranslation(string key) => Common.Translation.Current[key];
+    }
+}
+
+namespace Finkit.ManicTime.Client.Views.WizardShared
+{
+    public static class ResourceLocator
+    {
+        /// <summary>The name of the calling plug-in's assembly, as pack URIs name it.</summary>
+        public static string ExecutingAssemblyAlias
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get => Assembly.GetCallingAssembly().GetName().Name;
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared.AppSettings
+{
+    public class GlobalAppSettings
+    {
+        /// <summary>When the day starts, after midnight.</summary>
+        public TimeSpan DayStartShift { get; set; }
+
+        public bool ShowDetailedTimelineData { get; set; }
+
+        public AppSettingsSnapshot GetSnapshot(string userName = null, bool refresh = false)
+        {
+            return new AppSettingsSnapshot(DayStartShift);
+        }
+    }
+
+    public class AppSettingsSnapshot
+    {
+        private readonly TimeSpan _dayStartShift;
+
+        public AppSettingsSnapshot(TimeSpan dayStartShift)
+        {
+            _dayStartShift = dayStartShift;
+        }
+
+        public TimeSpan GetDayStartShiftAsTimeSpan() => _dayStartShift;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.DayStartShift
+{
+    public static class WindowsDayStartShiftHelper
+    {
+        /// <summary>Day numbers count days from 0001-01-01.</summary>
+        public static int ToDayNumber(DateTime date) => (int)(date.Date - DateTime.MinValue).TotalDays;
+
+        /// <summary>The start of the day: its midnight plus the shift.</summary>
+        public static DateTime AsStartDateTime(int day, TimeSpan dayStartShift) => DateTime.MinValue.AddDays(day).Add(dayStartShift);
+    }
+
+    public static class DayStartShiftExtensions
+    {
+        /// <summary>The start of the (shifted) day that holds the time.</summary>
+        public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift) => (time - dayStartShift).Date + dayStartShift;
+
+        /// <summary>The time with the shift taken off.</summary>
+        public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Json
+{
+    public static class JsonSettings
+    {
+        /// <summary>Times are read and written as UTC.</summary>
+        public static Newtonsoft.Json.JsonSerializerSettings Default { get; } = new Newtonsoft.Json.JsonSerializerSettings
+        {
+            DateTimeZoneHandling = Newtonsoft.Json.DateTimeZoneHandling.Utc
+        };
+
+        public static string Iso8601Formatted(this DateTimeOffset time) => time.ToString("o");
+    }
+}

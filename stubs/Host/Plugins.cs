@@ -5,7 +5,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Common.Servers;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Ioc;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Finkit.ManicTime.Shared.ObjectBuilding;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -137,6 +147,16 @@ namespace Finkit.ManicTime.Shared.Plugins
         {
             var container = new ServiceContainer();
             container.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
+            var registry = new TimelineRegistry();
+            container.RegisterInstance(registry);
+            container.RegisterInstance<ITimelineTypeRegistry>(registry);
+            container.RegisterInstance<ISourceTypeRegistry>(registry);
+            container.RegisterInstance<ITimelineEntityFactory>(registry);
+            container.RegisterInstance<ITimelineFactory>(new TimelineFactory(registry));
+            container.RegisterInstance<IPE>(new PluginDataRepository());
+            container.RegisterInstance<ITranslator>(new Translator());
+            container.RegisterInstance(new GlobalAppSettings());
+            container.RegisterInstance(new TimelinesMessageClient());
             var assemblies = Directory.GetFiles(folder, "*Plugins.*.dll")
                 .Where(f => pluginNames.Length == 0 || pluginNames.Contains(Path.GetFileNameWithoutExtension(f)))
                 .OrderBy(f => f)

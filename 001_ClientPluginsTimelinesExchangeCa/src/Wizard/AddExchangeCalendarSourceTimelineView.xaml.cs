@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Oblatix.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Main.Views;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
