@@ -52,7 +52,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
 
-                var session = InvokeMemberIfNonNull(outlookApplication, "class", BindingFlags.GetProperty);
+                var session = InvokeMemberIfNonNull(outlookApplication, "Session", BindingFlags.GetProperty);
 
                 var activities = new List<Activity>();
 
@@ -230,7 +230,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 
-                var outlook = InvokeMemberIfNonNull(outlookApplication, "GetNamespace", BindingFlags.GetProperty);
+                var outlook = InvokeMemberIfNonNull(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
 
                 var folders = InvokeMemberIfNonNull(outlook, "Folders", BindingFlags.GetProperty);
 
