@@ -127,11 +127,14 @@ namespace Finkit.ManicTime.Shared.Plugins
             return (T)Build(typeof(T));
         }
 
-        /// <summary>Builds a new object through its widest public constructor; each parameter comes
-        /// from the extra values given, else from the container.</summary>
+        /// <summary>Builds a new object through its widest public constructor that takes services only
+        /// (values and strings are data, not services); each parameter comes from the extra values
+        /// given, else from the container.</summary>
         public object Build(Type type, params object[] extras)
         {
-            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            var constructor = type.GetConstructors()
+                .Where(c => c.GetParameters().All(p => !p.ParameterType.IsValueType && p.ParameterType != typeof(string)))
+                .OrderByDescending(c => c.GetParameters().Length).First();
             var arguments = constructor.GetParameters()
                 .Select(p => extras.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? GetInstance(p.ParameterType))
                 .ToArray();
@@ -177,11 +180,24 @@ namespace Finkit.ManicTime.Shared.Plugins
             {
                 var context = new PluginContext(new PluginSpec(assembly.GetName().Name),
                     contentDir ?? Path.GetDirectoryName(assembly.Location));
-                foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                     plugins.Add(container.Build(type, context));
             }
 
             return plugins;
+        }
+
+        /// <summary>The assembly's types, less those that can't load here: WPF views, as WPF doesn't run on this machine.</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
         }
     }
 }
