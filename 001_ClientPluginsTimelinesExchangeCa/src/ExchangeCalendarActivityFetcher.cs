@@ -6,6 +6,7 @@ using Finkit.ManicTime.Plugins.Colors;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShift;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
@@ -38,23 +39,29 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 		if (token == null)
 			yield break;
 
+		// The day numbers span from the start of the first day to the start of the day after the
+		// last, with the day-start shift.
+		var dayStartShift = _globalAppSettings.GetSnapshot(null, false).GetDayStartShiftAsTimeSpan();
+		var from = WindowsDayStartShiftHelper.AsStartDateTime(startDate, dayStartShift);
+		var to = WindowsDayStartShiftHelper.AsStartDateTime(endDate + 1, dayStartShift);
+
 		// Blocks on the async call through Result, so a failed fetch surfaces as an
 		// AggregateException on the enumerating thread.
 		var calendarItems = _office365CalendarService.GetActivitiesAsync(timeline,
-				startDate,
-				endDate)
+				(int)DateTimeHelper.DateTimeToUnixTimestamp(from),
+				(int)DateTimeHelper.DateTimeToUnixTimestamp(to))
 			.Result
 			.ToList();
 
 		var activities = new List<Activity>(calendarItems.Count);
 		foreach (var calendarItem in calendarItems)
 		{
-			// Keeps only items that overlap the range; an item ending exactly at startDate or
-			// starting exactly at endDate touches it without overlapping and is dropped.
-			if (calendarItem.EndTime <= DateTimeOffset.FromUnixTimeSeconds(startDate))
+			// Keeps only items that overlap the range; an item ending exactly at its start or
+			// starting exactly at its end touches it without overlapping and is dropped.
+			if (calendarItem.EndTime <= from)
 				continue;
 
-			if (calendarItem.StartTime >= DateTimeOffset.FromUnixTimeSeconds(endDate))
+			if (calendarItem.StartTime >= to)
 				continue;
 
 			// Each activity gets its own group instance, created fresh per item.

@@ -36,8 +36,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             if (timeline.AccessToken != null) // Aad registered application 
             {
                 // Blocks on the async call with .Result. A failure comes out wrapped in an
-                // AggregateException.
-                var result = office365CalenderService.GetCalendarItems(from, to, timeline).Result;
+                // AggregateException. The service takes UTC times.
+                var result = office365CalenderService.GetCalendarItems(from.ToUniversalTime(), to.ToUniversalTime(), timeline).Result;
 
                 return GetActivities(getNewActivity, getNewGroup, result, from, to, dayStartShift);
             }

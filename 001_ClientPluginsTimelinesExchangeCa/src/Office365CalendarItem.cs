@@ -8,7 +8,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// Property names are lower camel case so they match the JSON keys by name; renaming one
     /// silently leaves it at its default after deserializing.
     /// </summary>
-    public class Office365CalendarItem
+    public partial class Office365CalendarItem
     {
         private string _id;
 

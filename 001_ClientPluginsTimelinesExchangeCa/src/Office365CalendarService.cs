@@ -28,6 +28,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             this.timelinesMessageClient = timelinesMessageClient;
         }
 
+        /// <summary>
+        /// The calendar items between the Unix times, with the timeline that keeps a renewed token.
+        /// </summary>
+        public Task<Office365CalendarItem[]> GetActivitiesAsync(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, int from, int to)
+        {
+            return this.GetCalendarItems(
+                    DateTimeOffset.FromUnixTimeSeconds(from).UtcDateTime,
+                    DateTimeOffset.FromUnixTimeSeconds(to).UtcDateTime,
+                    (ExchangeCalendarTimeline)timeline);
+        }
+
         public async Task<Office365CalendarItem[]> GetCalendarItems(
                 DateTime from,
                 DateTime to,
@@ -46,9 +57,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             client.DefaultRequestHeaders.Add("X-AnchorMailbox", "me");
 
             // The "s" format has no offset, and the appended Z marks it as UTC. Callers must pass
-            // UTC times, or the range shifts by the local offset.
+            // UTC times, or the range shifts by the local offset. GRAPH_BASE_URL, when set, replaces
+            // the service's address.
             var url =
-                    $"https://graph.microsoft.com/v1.0/me/calendarview?startDateTime={from:s}Z&" +
+                    $"{Environment.GetEnvironmentVariable("GRAPH_BASE_URL") ?? "https://graph.microsoft.com"}/v1.0/me/calendarview?startDateTime={from:s}Z&" +
                     $"endDateTime={to:s}Z&$orderby=start/dateTime";
 
             var response = await client.GetAsync(url).ConfigureAwait(false);

@@ -27,6 +27,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public Office365Credentials() { }
 
+        /// <summary>
+        /// The access token held, or null when nobody has signed in.
+        /// </summary>
+        public string GetToken() => AccessToken;
+
         public void SetGlobalCredentials(AuthenticationResult authResult, byte[] serializedTokenCache, string serializedTokenCacheFormat)
         {
             // Converted to UTC so ValidUntil matches the UTC value the timeline options store.

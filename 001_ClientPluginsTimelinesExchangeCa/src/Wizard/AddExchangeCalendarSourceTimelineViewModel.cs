@@ -14,6 +14,7 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Json;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.ObjectModel.Base;
 
@@ -227,6 +228,24 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
                 return false;
             }
+
+            var timeline = State.EditedTimeline == null
+                ? (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName)
+                : (ExchangeCalendarTimeline)State.EditedTimeline;
+            timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
+            timeline.DisplayName = Title;
+            timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(UpdateInterval));
+            timeline.Color = GetColor();
+            // The token the connection test signed in with, so the timeline can renew it later.
+            timeline.AccessToken = _credentials.AccessToken;
+            timeline.ValidUntilUtc = _credentials.ValidUntil.Iso8601Formatted();
+            timeline.SerializedTokenCache = _credentials.SerializedTokenCache.Select(a => (int)a).ToArray();
+            timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
+
+            if (State.EditedTimeline == null)
+                State.AddTimeline(timeline);
+            else
+                State.UpdateTimeline(timeline);
 
             return true;
         });
