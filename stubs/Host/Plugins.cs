@@ -127,11 +127,14 @@ namespace Finkit.ManicTime.Shared.Plugins
             return (T)Build(typeof(T));
         }
 
-        /// <summary>Builds a new object through its widest public constructor; each parameter comes
-        /// from the extra values given, else from the container.</summary>
+        /// <summary>Builds a new object through its widest public constructor that takes services only
+        /// (values and strings are data, not services); each parameter comes from the extra values
+        /// given, else from the container.</summary>
         public object Build(Type type, params object[] extras)
         {
-            var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+            var constructor = type.GetConstructors()
+                .Where(c => c.GetParameters().All(p => !p.ParameterType.IsValueType && p.ParameterType != typeof(string)))
+                .OrderByDescending(c => c.GetParameters().Length).First();
             var arguments = constructor.GetParameters()
                 .Select(p => extras.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? GetInstance(p.ParameterType))
                 .ToArray();
