@@ -5,6 +5,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 {
     public class GoogleCalendarTimeline : Timeline
     {
+        /// <summary>
+        /// The source parameters key the wizard creates a new timeline of this type with.
+        /// </summary>
+        public const string SourceParametersKeyGuid = "57290ac2-59f7-4a5a-a149-9f8c6fa113cc";
+
         public int GroupColor
         {
             // Both properties read and write the same string key in the base Properties store, so

@@ -177,11 +177,25 @@ namespace Finkit.ManicTime.Shared.Plugins
             {
                 var context = new PluginContext(new PluginSpec(assembly.GetName().Name),
                     contentDir ?? Path.GetDirectoryName(assembly.Location));
-                foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                     plugins.Add(container.Build(type, context));
             }
 
             return plugins;
+        }
+
+        /// <summary>The assembly's types that load here: those built on WPF (a plug-in's views) don't,
+        /// as WPF isn't run here.</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
         }
     }
 }

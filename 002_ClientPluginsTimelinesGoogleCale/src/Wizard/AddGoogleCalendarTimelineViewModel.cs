@@ -234,10 +234,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 					if (_userCredential == null)
 						return false;
 
-					googleCalendarTimeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarTimeline.SourceTypeName, GoogleCalendarTimeline.SourceParametersKeyGuid);
+					googleCalendarTimeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarLoaderPlugin.SourceTypeName, GoogleCalendarTimeline.SourceParametersKeyGuid);
 					googleCalendarTimeline.SourceAddress = "";
 					googleCalendarTimeline.TimelineKey = _ongoingWizardKey;
-					googleCalendarTimeline.SourceTypeName = GoogleCalendarTimeline.SourceTypeName;
+					googleCalendarTimeline.SourceTypeName = GoogleCalendarLoaderPlugin.SourceTypeName;
 				}
 				else
 				{
