@@ -22,16 +22,21 @@ namespace Plugins.Tests
             _status = container.GetAllInstances<IApplicationStatusProvider>().Single();
         }
 
-        /// <summary>Sends the message as the extension does and waits briefly until it is seen.</summary>
+        /// <summary>Sends the message as the extension does and waits briefly until it is seen. A message
+        /// that reaches the server while it still opens the session is lost on this runtime (the
+        /// WebSocket library hands it on through Delegate.BeginInvoke), so it is sent again on a new one.</summary>
         private static void Send(object message, Func<bool> seen)
         {
-            using (var client = new WebSocket("ws://127.0.0.1:990/"))
+            for (var attempt = 0; attempt < 3 && !seen(); attempt++)
             {
-                client.Connect();
-                Assert.Equal(WebSocketState.Open, client.ReadyState);
-                client.Send(JsonConvert.SerializeObject(message));
-                for (var i = 0; i < 250 && !seen(); i++)
-                    Thread.Sleep(20);
+                using (var client = new WebSocket("ws://127.0.0.1:990/"))
+                {
+                    client.Connect();
+                    Assert.Equal(WebSocketState.Open, client.ReadyState);
+                    client.Send(JsonConvert.SerializeObject(message));
+                    for (var i = 0; i < 100 && !seen(); i++)
+                        Thread.Sleep(20);
+                }
             }
 
             Assert.True(seen());
