@@ -24,7 +24,7 @@ namespace Plugins.Tests
 
         /// <summary>Sends the message as the extension does and waits briefly until it is seen. A message
         /// that reaches the server while it still opens the session is lost on this runtime (the
-        /// WebSocket library hands it on through Delegate.BeginInvoke), so it is sent again on a new one.</summary>
+        /// WebSocket library hands it on through Delegate.BeginInvoke), so it waits a little, and sends again on a new one.</summary>
         private static void Send(object message, Func<bool> seen)
         {
             for (var attempt = 0; attempt < 3 && !seen(); attempt++)
@@ -33,6 +33,7 @@ namespace Plugins.Tests
                 {
                     client.Connect();
                     Assert.Equal(WebSocketState.Open, client.ReadyState);
+                    Thread.Sleep(100);
                     client.Send(JsonConvert.SerializeObject(message));
                     for (var i = 0; i < 100 && !seen(); i++)
                         Thread.Sleep(20);
