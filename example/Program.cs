@@ -48,7 +48,6 @@ while ((line = Console.ReadLine()) != null)
             case "dayview" when words.Length > 3:
                 var timeline = LoadTimeline(words[1]);
                 var done = new ManualResetEventSlim();
-                var answers = 0;
                 registry.DayViewLoaders[timeline.TypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
                     DateTime.Parse(words[2]), DateTime.Parse(words[3]), (results, exception) =>
                     {
@@ -59,8 +58,7 @@ while ((line = Console.ReadLine()) != null)
                                 Console.WriteLine($"  {activity}");
                         }
 
-                        if (Interlocked.Increment(ref answers) == 1)
-                            done.Set();
+                        done.Set();
                     });
                 if (!done.Wait(TimeSpan.FromSeconds(30)))
                     Console.WriteLine("no answer");

@@ -55,18 +55,6 @@ namespace Finkit.ManicTime.Common.Win32.COM
                 result = _target.GetType().InvokeMember(binder.Name, Flags | BindingFlags.GetProperty, null, _target, null);
                 return true;
             }
-
-            public override bool TrySetMember(SetMemberBinder binder, object value)
-            {
-                _target.GetType().InvokeMember(binder.Name, Flags | BindingFlags.SetProperty, null, _target, new[] { value });
-                return true;
-            }
-
-            public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
-            {
-                result = _target.GetType().InvokeMember(binder.Name, Flags | BindingFlags.InvokeMethod, null, _target, args);
-                return true;
-            }
         }
     }
 }

@@ -64,8 +64,6 @@ namespace Finkit.ManicTime.Client.Views
 
         public abstract bool IsLastPage { get; }
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel()
         {
         }
