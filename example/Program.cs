@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
@@ -22,7 +23,7 @@ var registry = container.GetInstance<TimelineRegistry>();
 foreach (var sourceType in registry.SourceTypes.Values)
     Console.WriteLine($"source type: {sourceType.TypeName}: timeline type {registry.TimelineTypes.ContainsKey(sourceType.TypeName)}, wizard {registry.AddTimelineViewModelFactories.ContainsKey(sourceType.TypeName)}, day view loader {registry.DayViewLoaders.ContainsKey(sourceType.TypeName)}, fetcher {registry.ActivityFetchers.ContainsKey(sourceType.TypeName)}");
 
-const string Usage = "usage: document <process> [pid] [window title] | status <process> [pid] | dayview <timeline.json> <from> <to> | fetch <timeline.json> <firstDay> <lastDay>";
+const string Usage = "usage: document <process> [pid] [window title] | status <process> [pid] | dayview <timeline.json> <from> <to> | fetch <timeline.json> <firstDay> <lastDay> | signin <timeline.json>";
 Console.WriteLine(Usage);
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -68,6 +69,11 @@ while ((line = Console.ReadLine()) != null)
                 foreach (var activity in registry.ActivityFetchers[fetched.TypeName].Enumerate(fetched,
                              WindowsDayStartShiftHelper.ToDayNumber(DateTime.Parse(words[2])), WindowsDayStartShiftHelper.ToDayNumber(DateTime.Parse(words[3])), null, false))
                     Console.WriteLine($"  {activity}");
+                break;
+            case "signin" when words.Length > 1:
+                var signedIn = (ExchangeCalendarTimeline)LoadTimeline(words[1]);
+                container.GetInstance<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(signedIn);
+                Console.WriteLine($"{signedIn.DisplayName}: signed in");
                 break;
             default:
                 Console.WriteLine(Usage);
