@@ -72,9 +72,11 @@ namespace Plugins.Tests
             Assert.Equal(new[]
             {
                 "review 08:00-08:30 Work ac725e",
+                "late 23:00-00:00 Work ac725e",
                 "dentist 17:00-18:00 Home 4986e7"
             }, result.Activities.Select(a => $"{a.SourceId} {a.StartTime:HH:mm}-{a.EndTime:HH:mm} {a.Group.DisplayName} {a.Group.Color:x6}"));
-            Assert.Equal("Check-up", result.Activities[1].AdditionalData.ToString());
+            Assert.Equal("Dentist", result.Activities[2].DisplayName);
+            Assert.Equal("Check-up", result.Activities[2].AdditionalData.ToString());
         }
 
         [Fact]
@@ -96,9 +98,9 @@ namespace Plugins.Tests
         public void Fetcher_AnswersDayByDay_NewestDayFirst_LatestEndFirstWithinADay()
         {
             var activities = _registry.ActivityFetchers[Type].Enumerate(Calendars(null),
-                WindowsDayStartShiftHelper.ToDayNumber(new DateTime(2026, 3, 1)), WindowsDayStartShiftHelper.ToDayNumber(new DateTime(2026, 3, 2)), null, false);
+                WindowsDayStartShiftHelper.ToDayNumber(new DateTime(2026, 3, 1)), WindowsDayStartShiftHelper.ToDayNumber(new DateTime(2026, 3, 3)), null, false);
 
-            Assert.Equal(new[] { "dentist 03-02 17:00", "review 03-02 07:30", "planning 03-01 10:00" },
+            Assert.Equal(new[] { "late 03-03 00:00", "late 03-02 23:00", "dentist 03-02 17:00", "review 03-02 07:30", "planning 03-01 10:00" },
                 activities.Select(a => $"{a.SourceId} {a.StartTime:MM-dd HH:mm}"));
         }
     }

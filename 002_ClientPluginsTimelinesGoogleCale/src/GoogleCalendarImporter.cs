@@ -40,15 +40,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     // moves which events fall inside.
                     var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
                     
-                    // Strict comparisons skip all-day events and any event starting at or before
-                    // the range start or ending at or after the range end.
+                    // All-day events are skipped; a timed event is kept when it overlaps the
+                    // range, and is clipped to it below.
                     return calendar.CalendarEvents.Where(a =>
                         a.IsAllDay == false &&
-                        DateTimeHelper.FromUnshiftedDateTime(a.StartTime) > from.AsStartDate(dayStartShift) &&
-                        DateTimeHelper.FromUnshiftedDateTime(a.EndTime) < to.AsStartDate(dayStartShift)).Select(a =>
+                        DateTimeHelper.FromUnshiftedDateTime(a.StartTime) < to.AsStartDate(dayStartShift) &&
+                        DateTimeHelper.FromUnshiftedDateTime(a.EndTime) > from.AsStartDate(dayStartShift)).Select(a =>
                     {
                         var activity = createActivity();
                         activity.Group = group;
+                        activity.DisplayName = a.Summary;
                         activity.AdditionalData = a.Description;
                         // Never true after the filter above, which already excludes all-day
                         // events.

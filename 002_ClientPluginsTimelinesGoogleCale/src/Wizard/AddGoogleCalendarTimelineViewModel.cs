@@ -134,7 +134,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Google.Wizard.Config.Title"] : State.EditedTimeline.DisplayName;
 
-				await UpdateCalendarList();
+				try
+				{
+					await UpdateCalendarList();
+				}
+				catch (Exception exc)
+				{
+					Error = exc;
+				}
 			}
 
 			// Authorizing is only offered for a new timeline; an edited one reuses its stored key.
@@ -145,6 +152,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			try
 			{
+				// A new attempt starts without the error of the last one; the field is cleared, so no
+				// error dialog is shown for it.
+				_error = null;
 				IsRefreshing = true;
 				ShowCancelButton = true;
 				_cancelAuthorizationSource = new CancellationTokenSource();
@@ -248,8 +258,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				var title = Title;
 				googleCalendarTimeline.DisplayName = !string.IsNullOrEmpty(title) ? title : tr["Google.NewTimeline.Name"];
 				googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(1);
-				// Throws if CalendarList was never loaded, as CalendarList is then null.
-				var checkedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
+				// A calendar list that was never loaded has no calendar checked.
+				var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(c => c.IsChecked).ToArray();
 				// At least one calendar must be selected, otherwise nothing is saved and the move
 				// is refused.
 				if (checkedCalendars.Any() == false)
