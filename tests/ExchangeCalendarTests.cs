@@ -50,7 +50,7 @@ namespace Plugins.Tests
         };
 
         [Fact]
-        public void DayView_AnswersTheMeetingsOfTheRange_WithAStoredToken_AndNoResultWithout()
+        public void DayView_AnswersTheMeetingsOfTheRange_WithAStoredToken_AndNoResultWithoutOrOnAFailure()
         {
             var container = PluginHost.Load(Plugin);
             var loader = container.GetInstance<TimelineRegistry>().DayViewLoaders[TypeName];
@@ -66,6 +66,14 @@ namespace Plugins.Tests
             Assert.Equal(new[] { Day.AddHours(1), Day.AddHours(9), Day.AddHours(23) }, activities.Select(a => a.StartTime));
             Assert.Equal(Day.AddHours(25), activities[2].EndTime);
             Assert.Equal("Subject=Standup; Person=Ann; View link=https://calendar/1", activities[1].AdditionalData.ToString());
+
+            // The service unreachable: the timeline is answered with no result and the failure.
+            graph.Dispose();
+            var failed = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
+            loader.BeginLoad(new Dictionary<Timeline, object> { [timelines[0]] = null }, Day, Day.AddDays(1), (results, error) => failed.SetResult((results[timelines[0]], error)));
+            Assert.True(failed.Task.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Null(failed.Task.Result.Item1);
+            Assert.NotNull(failed.Task.Result.Item2);
         }
 
         [Fact]

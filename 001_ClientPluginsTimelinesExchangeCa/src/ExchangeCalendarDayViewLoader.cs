@@ -50,6 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				else
 				{
 					// Timelines are fetched one after another, each waiting on its own request.
+					Exception error = null;
 					var result = timelinesWithTimestamps.Keys.ToDictionary(a => a, t =>
 					{
 						// The local DateTime bounds are converted to Unix seconds and cast to int
@@ -57,9 +58,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 						var activitiesTask = _office365CalendarService.GetActivitiesAsync(t,
 							(int)DateTimeHelper.DateTimeToUnixTimestamp(fromLocalTime),
 							(int)DateTimeHelper.DateTimeToUnixTimestamp(toLocalTime));
-						// If the fetch throws inside the worker, the failure escapes before
-						// onLoadComplete is called, so the callback never receives it.
-						activitiesTask.Wait();
+						// A failed fetch answers this timeline with no result and hands its
+						// exception to onLoadComplete.
+						try
+						{
+							activitiesTask.Wait();
+						}
+						catch (Exception exception)
+						{
+							error = exception;
+							return null;
+						}
 						var calendarItems = activitiesTask.Result.ToList();
 						var activities = new List<Activity>(calendarItems.Count);
 						// Unlike the fetcher, items are neither clipped to the range nor sorted;
@@ -129,7 +138,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 						return new DayViewLoadResult(activities.ToArray(), new Folder[0], null);
 					});
 
-					onLoadComplete(result, null);
+					onLoadComplete(result, error);
 				}
 			});
 		}

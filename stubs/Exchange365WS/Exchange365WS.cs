@@ -45,6 +45,15 @@ namespace Exchange365WS
             return new FindItemResponse { FindItemResponse1 = new FindItemResponseType { ResponseMessages = new ArrayOfResponseMessagesType { Items = new[] { message } } } };
         }
 
+        /// <summary>No channel is opened here, so closing or aborting leaves nothing to release.</summary>
+        public void Close()
+        {
+        }
+
+        public void Abort()
+        {
+        }
+
         private class Mailbox
         {
             public string User { get; set; }

@@ -48,7 +48,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             // subfolders.
             request.ParentFolderIds = new Exchange365WS.DistinguishedFolderIdType[] { new Exchange365WS.DistinguishedFolderIdType() { Id = Exchange365WS.DistinguishedFolderIdNameType.calendar } };
             request.Item = calendarView;
-            Exchange365WS.FindItemResponse resultsCalendar = client.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, Exchange365WS.DateTimePrecisionType.Seconds, null, request));
+            Exchange365WS.FindItemResponse resultsCalendar;
+            // The client is closed after the call, or aborted when the call fails.
+            try
+            {
+                resultsCalendar = client.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, Exchange365WS.DateTimePrecisionType.Seconds, null, request));
+                client.Close();
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
             // Only the first response message is checked, since a single folder was queried.
             if (resultsCalendar.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != Exchange365WS.ResponseClassType.Success)
             {
