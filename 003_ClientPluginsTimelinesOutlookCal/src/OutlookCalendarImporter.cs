@@ -168,11 +168,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             }
 
                             // Empty when both texts are empty; otherwise whichever is present, or
-                            // both on separate lines.
+                            // both on separate lines, the category labelled as such.
                             activity.AdditionalData = string.IsNullOrEmpty(description) && string.IsNullOrEmpty(category)
                                 ? ""
-                                : string.IsNullOrEmpty(description) ? category :
-                                string.IsNullOrEmpty(category) ? "Category: " + description : "Category: " + description + Environment.NewLine + category;
+                                : string.IsNullOrEmpty(description) ? "Category: " + category :
+                                string.IsNullOrEmpty(category) ? description : description + Environment.NewLine + "Category: " + category;
 
                             // All-day items span the whole requested range and are marked
                             // inactive.
@@ -199,6 +199,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         current = InvokeMemberIfNonNull(restricted, "GetNext", BindingFlags.InvokeMethod);
                     }
 
+                    Marshal.ReleaseComObject(restricted);
                     Marshal.ReleaseComObject(calItems);
                     Marshal.ReleaseComObject(defaultCalendar);
                 }
