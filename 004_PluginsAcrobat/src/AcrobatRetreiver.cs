@@ -54,9 +54,12 @@ namespace Plugins.Acrobat
                 if (documentPath != null)
                 {
                     var uriPathString = documentPath.ToString();
-                    if (uriPathString.StartsWith(@"/C/"))
+                    if (uriPathString.StartsWith(@"/"))
                     {
-                        uriPathString = uriPathString.Substring(1, 1) + ":" + uriPathString.Substring(2);
+                        // "/D/Docs/a.pdf" is on drive D:, "/server/share/a.pdf" on the share \\server\share.
+                        uriPathString = uriPathString.IndexOf('/', 1) == 2
+                            ? uriPathString.Substring(1, 1) + ":" + uriPathString.Substring(2)
+                            : "/" + uriPathString;
                         uriPathString = uriPathString.Replace('/', '\\');
                         return new DocumentInfo
                         {
