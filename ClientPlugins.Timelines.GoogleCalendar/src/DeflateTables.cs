@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-// The obfuscation runtime's decoder parts, declared so that DeflateCodec and 005's ResourceArrays
+// The obfuscation runtime's decoder parts, declared so that DeflateCodec and ResourceArrays
 // compile. Nothing calls them and nothing is decoded: each member that would decode throws.
 internal static class DeflateTables
 {
