@@ -19,16 +19,16 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 	private readonly ITimelineEntityFactory _timelineEntityFactory;
 	private readonly Office365Credentials _credentials;
 	private readonly Office365CalendarService _office365CalendarService;
-	private readonly IPE _ipe;
+	private readonly IPluginDataRepository _pluginDataRepository;
 	private readonly GlobalAppSettings _globalAppSettings;
 
 	public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
-		Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+		Office365CalendarService office365CalenderService, IPluginDataRepository pluginDataRepository, GlobalAppSettings globalAppSettings)
 	{
 		_timelineEntityFactory = timelineEntityFactory;
 		_credentials = credentials;
 		_office365CalendarService = office365CalenderService;
-		_ipe = iIpe;
+		_pluginDataRepository = pluginDataRepository;
 		_globalAppSettings = globalAppSettings;
 	}
 
@@ -67,7 +67,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 			// Each activity gets its own group instance, created fresh per item.
 			var group = _timelineEntityFactory.Create<Group>(timeline);
 			group.Color = PluginColors.Blue;
-			@group.Name = "Outlook";
+			group.Name = "Outlook";
 			// ReSharper disable once StringLiteralTypo
 			group.IconUrl = "icons/office365nosapce.png";
 
@@ -96,7 +96,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 			{
 				// The folder prefix is applied after the subject fallback, so a private item in a
 				// folder reads like "[Work] [Private]".
-				if (!_ipe.GetPluginData<bool>(Office365CalendarItem.PluginVersion, activity.Id, "IgnoreFolder"))
+				if (!_pluginDataRepository.GetPluginData<bool>(Office365CalendarItem.PluginVersion, activity.Id, "IgnoreFolder"))
 				{
 					title = $"[{calendarItem.Folder}] {title}";
 				}
@@ -104,7 +104,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 
 			// When this flag is set, person, link and all detailed fields are omitted, leaving at
 			// most the subject.
-			if (!_ipe.GetPluginData<bool>(Office365CalendarItem.PluginVersion, activity.Id, "IgnoreProgramAndAdditionalData"))
+			if (!_pluginDataRepository.GetPluginData<bool>(Office365CalendarItem.PluginVersion, activity.Id, "IgnoreProgramAndAdditionalData"))
 			{
 				additionalData.Set("Person", PluginAdditionalDataSource.TimelinePlugin, calendarItem.User);
 				additionalData.Set("View link", PluginAdditionalDataSource.TimelinePlugin, calendarItem.Link);

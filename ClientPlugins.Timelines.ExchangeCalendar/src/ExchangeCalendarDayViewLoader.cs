@@ -21,16 +21,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		private readonly ITimelineEntityFactory _timelineEntityFactory;
 		private readonly Office365Credentials _credentials;
 		private readonly Office365CalendarService _office365CalendarService;
-		private readonly IPE _iIpe;
+		private readonly IPluginDataRepository _pluginDataRepository;
 		private readonly GlobalAppSettings _globalAppSettings;
 
 		public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
-			Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+			Office365CalendarService office365CalenderService, IPluginDataRepository pluginDataRepository, GlobalAppSettings globalAppSettings)
 		{
 			_timelineEntityFactory = timelineEntityFactory;
 			_credentials = credentials;
 			_office365CalendarService = office365CalenderService;
-			_iIpe = iIpe;
+			_pluginDataRepository = pluginDataRepository;
 			_globalAppSettings = globalAppSettings;
 		}
 
@@ -45,7 +45,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				{
 					// With no token every requested timeline still gets an entry, with a null
 					// result and a null exception, so the caller sees each timeline answered.
-					onLoadComplete(timelinesWithTimestamps.Keys.Select(a => a).ToDictionary(a => a, a => (DayViewLoadResult)null), null);
+					onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
 				}
 				else
 				{
@@ -101,7 +101,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 							}
 							// Here the flag is checked before the null folder test, and the folder
 							// is also stored as "Folder" data, which the fetcher does not do.
-							if (!_iIpe.GetPluginData<bool>(Office365CalendarItem.PluginVersion, activity.Id, "IgnoreFolder"))
+							if (!_pluginDataRepository.GetPluginData<bool>(Office365CalendarItem.PluginVersion, activity.Id, "IgnoreFolder"))
 							{
 								if (calendarItem.Folder != null)
 								{
@@ -112,7 +112,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 							// When this flag is set, person, link and detailed fields are left out
 							// of the activity's data.
-							if (!_iIpe.GetPluginData<bool>(Office365CalendarItem.PluginVersion, activity.Id, "IgnoreProgramAndAdditionalData"))
+							if (!_pluginDataRepository.GetPluginData<bool>(Office365CalendarItem.PluginVersion, activity.Id, "IgnoreProgramAndAdditionalData"))
 							{
 								additionalData.Set("Person", PluginAdditionalDataSource.TimelinePlugin, calendarItem.User);
 								additionalData.Set("View link", PluginAdditionalDataSource.TimelinePlugin, calendarItem.Link);

@@ -49,8 +49,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 if (shouldAuthenticate)
                 {
-                    var authenticateTask = AuthenticateAsync();
-                    await authenticateTask.ConfigureAwait(false);
+                    await AuthenticateAsync().ConfigureAwait(false);
                 }
                 else
                 {
@@ -78,8 +77,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // failure is logged and the stored credentials stay as they were.
                 if (ex is MsalUiRequiredException)
                 {
-                    var authenticateTask = AuthenticateAsync();
-                    await authenticateTask.ConfigureAwait(false);
+                    await AuthenticateAsync().ConfigureAwait(false);
                 }
                 else
                 {

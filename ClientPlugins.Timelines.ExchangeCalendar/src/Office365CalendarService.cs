@@ -48,12 +48,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // replaces it.
             await this.EnsureAccessTokenSet(timeline).ConfigureAwait(false);
 
-            var auth = new AuthenticationHeaderValue("Bearer", this.globCredentials.AccessToken);
-
             using var client = new HttpClient();
 
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            client.DefaultRequestHeaders.Authorization = auth;
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", this.globCredentials.AccessToken);
             client.DefaultRequestHeaders.Add("X-AnchorMailbox", "me");
 
             // The "s" format has no offset, and the appended Z marks it as UTC. Callers must pass

@@ -156,7 +156,7 @@ namespace Finkit.ManicTime.Shared.Plugins
             container.RegisterInstance<ISourceTypeRegistry>(registry);
             container.RegisterInstance<ITimelineEntityFactory>(registry);
             container.RegisterInstance<ITimelineFactory>(new TimelineFactory(registry));
-            container.RegisterInstance<IPE>(new PluginDataRepository());
+            container.RegisterInstance<IPluginDataRepository>(new PluginDataRepository());
             container.RegisterInstance<ITranslator>(new Translator());
             container.RegisterInstance(new GlobalAppSettings());
             container.RegisterInstance(new TimelinesMessageClient());

@@ -213,7 +213,7 @@ namespace Finkit.ManicTime.Plugins
     }
 
     /// <summary>Per-activity plug-in settings.</summary>
-    public interface IPE
+    public interface IPluginDataRepository
     {
         T GetPluginData<T>(string pluginVersion, long activityId, string name);
     }
@@ -359,7 +359,7 @@ namespace Finkit.ManicTime.Common.Servers
 namespace Finkit.ManicTime.Common.Servers.Repositories
 {
     /// <summary>No per-activity setting is stored here, so each reads its default.</summary>
-    public class PluginDataRepository : IPE
+    public class PluginDataRepository : IPluginDataRepository
     {
         public T GetPluginData<T>(string pluginVersion, long activityId, string name)
         {

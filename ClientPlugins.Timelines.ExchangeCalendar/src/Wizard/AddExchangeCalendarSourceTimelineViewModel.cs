@@ -34,7 +34,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
     private readonly Office365CalendarService _office365CalenderService;
     private readonly GlobalAppSettings _globalAppSettings;
 
-    private readonly IPE _iIpe;
+    private readonly IPluginDataRepository _pluginDataRepository;
     /// <summary>
     /// Set when an existing timeline is edited, so the next token refresh is not silent.
     /// </summary>
@@ -108,14 +108,14 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
     }
 
     public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory,
-        Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService, IPluginDataRepository pluginDataRepository, GlobalAppSettings globalAppSettings)
     {
         _timelineFactory = timelineFactory;
         _timelineEntityFactory = timelineEntityFactory;
         _credentials = credentials;
         _authentication = authentication;
         _office365CalenderService = office365CalenderService;
-        _iIpe = iIpe;
+        _pluginDataRepository = pluginDataRepository;
         _globalAppSettings = globalAppSettings;
 
         Name = Translation.Current["Exchange Calendar"];
@@ -143,8 +143,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         // token.
         if (timeline.AccessToken != null)
         {
-            var updateInterval = State.EditedTimeline.UpdateInterval;
-            UpdateInterval = updateInterval.TotalSeconds.ToString();
+            UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
             _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
         }
 
