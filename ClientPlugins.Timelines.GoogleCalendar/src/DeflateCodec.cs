@@ -360,8 +360,8 @@ internal sealed class DeflateCodec
 
 		internal void ReadBytes(byte[] buffer, int offset, int count)
 		{
-			int num = stream.Read(buffer, offset, count);
-			TotalBitsRead += num << 3;
+			int read = stream.Read(buffer, offset, count);
+			TotalBitsRead += read << 3;
 		}
 	}
 
@@ -398,12 +398,12 @@ internal sealed class DeflateCodec
 			{
 				if (position + count > windowSize)
 				{
-					int num = windowSize - position;
-					Array.Copy(data, offset, buffer, position, num);
-					offset += num;
-					int num2 = position + count - windowSize;
-					Array.Copy(data, offset, buffer, 0, num2);
-					position = num2;
+					int untilEnd = windowSize - position;
+					Array.Copy(data, offset, buffer, position, untilEnd);
+					offset += untilEnd;
+					int wrapped = position + count - windowSize;
+					Array.Copy(data, offset, buffer, 0, wrapped);
+					position = wrapped;
 				}
 				else
 				{
@@ -431,15 +431,15 @@ internal sealed class DeflateCodec
 			}
 			else
 			{
-				int num = distance - position;
-				if (num < count)
+				int fromEnd = distance - position;
+				if (fromEnd < count)
 				{
-					Array.Copy(buffer, windowSize - num, array, 0, num);
-					Array.Copy(buffer, 0, array, num, count - num);
+					Array.Copy(buffer, windowSize - fromEnd, array, 0, fromEnd);
+					Array.Copy(buffer, 0, array, fromEnd, count - fromEnd);
 				}
 				else
 				{
-					Array.Copy(buffer, windowSize - num, array, 0, count);
+					Array.Copy(buffer, windowSize - fromEnd, array, 0, count);
 				}
 			}
 			return array;

@@ -49,8 +49,7 @@ internal struct HuffmanCodeEntry
 	internal int Length;
 }
 
-#pragma warning disable CS8981 // the name the callers use
-internal static class v
+internal static class DeflateDecoder
 {
-	internal static Stream df(Stream source) => throw new NotSupportedException(DeflateTables.NotDecoded);
+	internal static Stream Decompress(Stream source) => throw new NotSupportedException(DeflateTables.NotDecoded);
 }

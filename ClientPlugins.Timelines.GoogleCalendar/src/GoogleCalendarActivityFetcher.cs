@@ -27,16 +27,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             bool matchAdditionalData)
         {
             // The day-start offset is read once per enumeration and applied to every day.
-            var startTime = globalAppSettings.GetSnapshot(null, false).GetDayStartShiftAsTimeSpan();
+            var dayStartShift = globalAppSettings.GetSnapshot(null, false).GetDayStartShiftAsTimeSpan();
             // Walks days from endDate down to startDate so newer days are yielded first; if
             // startDate is after endDate nothing is returned.
             for (var day = endDate; day >= startDate; day--)
             {
-                var currentStartDateTime = WindowsDayStartShiftHelper.AsStartDateTime(day, startTime);
+                var currentStartDateTime = WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift);
                 // A day runs from its own shifted start to the next day's shifted start, so
                 // consecutive windows meet without gap or overlap.
                 var currentEndDateTime =
-                    WindowsDayStartShiftHelper.AsStartDateTime(day + 1, startTime);
+                    WindowsDayStartShiftHelper.AsStartDateTime(day + 1, dayStartShift);
                 // Events are sorted only within one day, latest end first; the sequence is lazy,
                 // so each day is fetched only when enumeration reaches it.
                 foreach (var activity in importer.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey,

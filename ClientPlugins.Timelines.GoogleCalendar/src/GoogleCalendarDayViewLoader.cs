@@ -37,10 +37,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 {
                     // Each timeline gets its own try block so one failing calendar fetch reports
                     // its exception without stopping the others.
-                    foreach (var timelineByTimestamps in timelinesWithTimestamps.Keys)
+                    foreach (var timeline in timelinesWithTimestamps.Keys)
                         try
                         {
-                            onLoadComplete(new[] {timelineByTimestamps}.ToDictionary(a => a, a =>
+                            onLoadComplete(new[] {timeline}.ToDictionary(a => a, a =>
                             {
                                 // The timeline is cast to GoogleCalendarTimeline, so any other
                                 // timeline type throws here and is reported as a failed load for
@@ -56,7 +56,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         catch (Exception exception)
                         {
                             // A failed timeline is reported with a null result plus the exception.
-                            onLoadComplete(new[] { timelineByTimestamps }.ToDictionary(a => a, a => (DayViewLoadResult)null), exception);
+                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), exception);
                         }
                 }
                 catch (Exception exception)

@@ -60,10 +60,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                         }
                         else
                         {
-                            var isStartInDay = from > a.StartTime;
-                            activity.StartTime = isStartInDay ? from : a.StartTime;
-                            var isEndInDay = to < a.EndTime;
-                            activity.EndTime = isEndInDay ? to : a.EndTime;
+                            activity.StartTime = from > a.StartTime ? from : a.StartTime;
+                            activity.EndTime = to < a.EndTime ? to : a.EndTime;
                         }
 
                         activity.SourceId = a.Id;

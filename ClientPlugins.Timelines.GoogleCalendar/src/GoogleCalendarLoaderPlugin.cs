@@ -20,7 +20,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 	    /// Translation key for the timeline type's display name; it is resolved lazily so the name
 	    /// follows the current UI language.
 	    /// </summary>
-	    private const string di = "ManicTime.Plugin.GoogleCalendar.Name";
+	    private const string PluginName = "ManicTime.Plugin.GoogleCalendar.Name";
 
         /// <summary>
         /// SourceTypeName and TimelineTypeName hold the same string; registrations below key on
@@ -51,7 +51,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 			// source type below.
 			TimelineType timelineType = new TimelineType(pluginContext.Spec,
 				TimelineTypeName,
-				() => translator.GetTranslation(di))
+				() => translator.GetTranslation(PluginName))
 				.WithAllowMultipleInstances(false);
 
 			timelineTypeRegistry.RegisterTimeline(timelineType);

@@ -69,12 +69,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
                 // The timeline key is the user key in the file store, so each timeline keeps its
                 // own saved token; a browser sign-in runs only when none is stored.
-                var credential =
-                    await GoogleWebAuthorizationBroker.AuthorizeAsync(secrets, scopes, timelineKey,
+                return await GoogleWebAuthorizationBroker.AuthorizeAsync(secrets, scopes, timelineKey,
                             cancellationToken, _fileDataStore)
                         .ConfigureAwait(false);
-
-                return credential;
             }
             catch (ArgumentException)
             {

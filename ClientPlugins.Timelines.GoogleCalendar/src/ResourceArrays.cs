@@ -20,7 +20,7 @@ internal class ResourceArrays {
     }
 
     public static Array DeserializeArray(byte[] data) {
-        using (Stream stream = v.df((Stream)new MemoryStream(data))) {
+        using (Stream stream = DeflateDecoder.Decompress(new MemoryStream(data))) {
             return EmbeddedData.ReadSerializedArray(stream);
         }
     }
@@ -43,7 +43,7 @@ internal class ResourceArrays {
         internal double[] Doubles;
 
         private EmbeddedData() {
-            Stream stream = v.df(Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceNameProvider.Invoke()));
+            Stream stream = DeflateDecoder.Decompress(Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceNameProvider.Invoke()));
             Load(stream);
         }
 

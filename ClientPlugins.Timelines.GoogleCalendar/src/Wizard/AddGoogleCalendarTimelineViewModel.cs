@@ -254,9 +254,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 					googleCalendarTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
 				}
 
-				var tr = Translation.Current;
-				var title = Title;
-				googleCalendarTimeline.DisplayName = !string.IsNullOrEmpty(title) ? title : tr["Google.NewTimeline.Name"];
+				googleCalendarTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Google.NewTimeline.Name"];
 				googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(1);
 				// A calendar list that was never loaded has no calendar checked.
 				var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(c => c.IsChecked).ToArray();
@@ -295,10 +293,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		public override async Task<bool> CanMoveToNextPage()
 		{
-			var task =
-				Task.Factory.StartNew(GetTimeline);
-
-			return await task;
+			return await Task.Factory.StartNew(GetTimeline);
 		}
 
 		/// <summary>
