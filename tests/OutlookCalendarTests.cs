@@ -23,7 +23,7 @@ namespace Plugins.Tests
             Assert.True(registry.TimelineTypes[OutlookCalendarLoaderPlugin.TimelineTypeName].AllowMultipleInstances);
             Assert.IsType<OutlookCalendarDayViewLoader>(registry.DayViewLoaders[OutlookCalendarLoaderPlugin.TimelineTypeName]);
             Assert.IsType<OutlookCalendarTimeline>(container.GetInstance<ITimelineFactory>()
-                .Create(OutlookCalendarDayViewLoader.ComponentNamespace, OutlookCalendarDayViewLoader.ComponentNamespace));
+                .Create(OutlookCalendarLoaderPlugin.TimelineTypeName, OutlookCalendarLoaderPlugin.TimelineTypeName));
         }
 
         [Fact]

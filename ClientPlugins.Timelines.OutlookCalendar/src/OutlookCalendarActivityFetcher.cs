@@ -32,15 +32,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			for (int date = endDate; date >= startDate; date--)
 			{
 				// The cast throws if the timeline is not an OutlookCalendarTimeline.
-				OutlookCalendarTimeline timeline2 = (OutlookCalendarTimeline)timeline;
+				OutlookCalendarTimeline outlookTimeline = (OutlookCalendarTimeline)timeline;
 				// Each day's window runs from that day's shifted start to the next day's shifted
 				// start. For example, with a 4-hour shift, a day covers 04:00 to 04:00 the
 				// following morning.
 				Activity[] events = OutlookCalendarImporter.GetEvents(
-					timeline2.OutlookCalendars,
-					timeline2.UseCategories,
-					() => timelineEntityFactory.Create<Group>(timeline2),
-					() => timelineEntityFactory.Create<Activity>(timeline2),
+					outlookTimeline.OutlookCalendars,
+					outlookTimeline.UseCategories,
+					() => timelineEntityFactory.Create<Group>(outlookTimeline),
+					() => timelineEntityFactory.Create<Activity>(outlookTimeline),
 					WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShiftAsTimeSpan),
 					WindowsDayStartShiftHelper.AsStartDateTime(date + 1, dayStartShiftAsTimeSpan),
 					dayStartShiftAsTimeSpan);

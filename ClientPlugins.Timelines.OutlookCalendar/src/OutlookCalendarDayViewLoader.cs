@@ -18,11 +18,6 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     /// </summary>
     public class OutlookCalendarDayViewLoader : IDayViewLoader
     {
-        /// <summary>
-        /// The wizard creates its timelines by this name, so it is the registered timeline type.
-        /// </summary>
-        public const string ComponentNamespace = OutlookCalendarLoaderPlugin.TimelineTypeName;
-
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly GlobalAppSettings _globalAppSettings;
 

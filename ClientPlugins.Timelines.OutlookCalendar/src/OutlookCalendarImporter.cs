@@ -52,26 +52,26 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
 
-                var session = InvokeMemberIfNonNull(outlookApplication, "Session", BindingFlags.GetProperty);
+                var session = InvokeMember(outlookApplication, "Session", BindingFlags.GetProperty);
 
                 var activities = new List<Activity>();
 
                 var outlookGroups = new OutlookGroups();
 
-                var outlook = InvokeMemberIfNonNull(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                var outlook = InvokeMember(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
 
                 // Category groups are optional. A COM failure here leaves outlookGroups without
                 // categories, and the import continues.
                 try
                 {
-                    var defaultCategories = (System.Collections.IEnumerable)InvokeMemberIfNonNull(outlook, "Categories", BindingFlags.GetProperty);
+                    var defaultCategories = (System.Collections.IEnumerable)InvokeMember(outlook, "Categories", BindingFlags.GetProperty);
                     foreach (var defCategory in defaultCategories)
                     {
                         var newGroup = getNewGroup();
-                        newGroup.DisplayName = InvokeMemberIfNonNull(defCategory, "Name", BindingFlags.GetProperty).ToString();
+                        newGroup.DisplayName = InvokeMember(defCategory, "Name", BindingFlags.GetProperty).ToString();
                         newGroup.DisplayKey = newGroup.DisplayName;
                         newGroup.Color = OutlookGroups.MapOutlookColorToColor(
-                            (int)InvokeMemberIfNonNull(defCategory, "Color", BindingFlags.GetProperty));
+                            (int)InvokeMember(defCategory, "Color", BindingFlags.GetProperty));
                         newGroup.SourceId = newGroup.DisplayName;
                         outlookGroups.Add(newGroup);
                     }
@@ -88,19 +88,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 foreach (var sel in outlookCalendars)
                 {
-                    object defaultCalendar;
+                    object calendarFolder;
                     // A null id selects the store's default calendar folder; otherwise the folder
                     // is looked up by its entry id.
                     if (sel.OutlookCalendarId == null)
                     {
-                        defaultCalendar = InvokeMemberIfNonNull(outlook, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
+                        calendarFolder = InvokeMember(outlook, "GetDefaultFolder", BindingFlags.InvokeMethod, 9);
                     }
                     else
                     {
-                        defaultCalendar = InvokeMemberIfNonNull(session, "GetFolderFromID", BindingFlags.InvokeMethod, sel.OutlookCalendarId);
+                        calendarFolder = InvokeMember(session, "GetFolderFromID", BindingFlags.InvokeMethod, sel.OutlookCalendarId);
                     }
                     
-                    var calItems = InvokeMemberIfNonNull(defaultCalendar, "Items", BindingFlags.InvokeMethod);
+                    var calItems = InvokeMember(calendarFolder, "Items", BindingFlags.InvokeMethod);
 
                     var newGroup = getNewGroup();
                     newGroup.Color = sel.Color;
@@ -114,10 +114,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // Sort, then IncludeRecurrences, then Restrict. Recurring occurrences are only
                     // expanded on a collection sorted by Start, and the restriction must run on
                     // that collection.
-                    InvokeMemberIfNonNull(calItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
-                    InvokeMemberIfNonNull(calItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
-                    var restricted = InvokeMemberIfNonNull(calItems, "Restrict", BindingFlags.InvokeMethod, outFilter);
-                    var current = InvokeMemberIfNonNull(restricted, "GetFirst", BindingFlags.InvokeMethod);
+                    InvokeMember(calItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
+                    InvokeMember(calItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
+                    var restricted = InvokeMember(calItems, "Restrict", BindingFlags.InvokeMethod, outFilter);
+                    var current = InvokeMember(restricted, "GetFirst", BindingFlags.InvokeMethod);
 
                     // Subject groups are scoped to one calendar. The same subject in two calendars
                     // yields two separate group objects.
@@ -125,9 +125,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     while (current != null)
                     {
-                        var currentStart = (DateTime) InvokeMemberIfNonNull(current, "Start", BindingFlags.GetProperty);
-                        var currentEnd = (DateTime) InvokeMemberIfNonNull(current, "End", BindingFlags.GetProperty);
-                        bool allDayEvent = (bool)InvokeMemberIfNonNull(current, "AllDayEvent", BindingFlags.GetProperty);
+                        var currentStart = (DateTime) InvokeMember(current, "Start", BindingFlags.GetProperty);
+                        var currentEnd = (DateTime) InvokeMember(current, "End", BindingFlags.GetProperty);
+                        bool allDayEvent = (bool)InvokeMember(current, "AllDayEvent", BindingFlags.GetProperty);
 
                         // Timed items are re-checked against the exact range and must have
                         // positive length. All-day items are kept only if they start on or before
@@ -135,20 +135,19 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         if ((!allDayEvent && currentStart <= to && currentEnd >= from && currentStart < currentEnd) || 
                             (allDayEvent && DateTimeHelper.FromUnshiftedDateTime(currentStart) <= from.AsStartDate(dayStartShift)))
                         {
-                            var name = InvokeMemberIfNonNull(current, "Subject", BindingFlags.GetProperty).ToString();
-                            var description = InvokeMemberIfNonNull(current, "Body", BindingFlags.GetProperty).ToString();
-                            var location = InvokeMemberIfNonNull(current, "Location", BindingFlags.GetProperty).ToString();
-                            var globalId = InvokeMemberIfNonNull(current, "GlobalAppointmentID", BindingFlags.GetProperty).ToString();
-                            var category = InvokeMemberIfNonNull(current, "Categories", BindingFlags.GetProperty).ToString(); 
+                            var name = InvokeMember(current, "Subject", BindingFlags.GetProperty).ToString();
+                            var description = InvokeMember(current, "Body", BindingFlags.GetProperty).ToString();
+                            var location = InvokeMember(current, "Location", BindingFlags.GetProperty).ToString();
+                            var globalId = InvokeMember(current, "GlobalAppointmentID", BindingFlags.GetProperty).ToString();
+                            var category = InvokeMember(current, "Categories", BindingFlags.GetProperty).ToString(); 
 
                             var activity = getNewActivity();
                             activity.SourceId = globalId;
                             activity.DisplayName = name + (!string.IsNullOrEmpty(location) ? " (" + location + ")" : "");
 
-                            var eventCategory = InvokeMemberIfNonNull(current, "Categories", BindingFlags.GetProperty).ToString();
                             if (useCategories)
                             {
-                                activity.Group = outlookGroups.GetGroup(eventCategory);
+                                activity.Group = outlookGroups.GetGroup(category);
                             }
                             else
                             {
@@ -196,12 +195,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // Release each item before fetching the next so COM references do not pile
                         // up over a long calendar.
                         Marshal.ReleaseComObject(current);
-                        current = InvokeMemberIfNonNull(restricted, "GetNext", BindingFlags.InvokeMethod);
+                        current = InvokeMember(restricted, "GetNext", BindingFlags.InvokeMethod);
                     }
 
                     Marshal.ReleaseComObject(restricted);
                     Marshal.ReleaseComObject(calItems);
-                    Marshal.ReleaseComObject(defaultCalendar);
+                    Marshal.ReleaseComObject(calendarFolder);
                 }
 
                 Marshal.ReleaseComObject(outlook);
@@ -231,9 +230,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 
-                var outlook = InvokeMemberIfNonNull(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                var outlook = InvokeMember(outlookApplication, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
 
-                var folders = InvokeMemberIfNonNull(outlook, "Folders", BindingFlags.GetProperty);
+                var folders = InvokeMember(outlook, "Folders", BindingFlags.GetProperty);
 
                 var returnValue = new List<OutlookCalendarFolder>();
                 GetAllOutlookCalendarFolders(returnValue, "", folders, 0);
@@ -259,15 +258,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         private static void GetAllOutlookCalendarFolders(List<OutlookCalendarFolder> returnValue, string pathName, object folder, int depth)
         {
-            var current = InvokeMemberIfNonNull(folder, "First", BindingFlags.InvokeMethod);
+            var current = InvokeMember(folder, "First", BindingFlags.InvokeMethod);
 
             while (current != null)
             {
                 try
                 {
-                    var folderType = InvokeMemberIfNonNull(current, "DefaultItemType", BindingFlags.GetProperty);
-                    var id = InvokeMemberIfNonNull(current, "EntryID", BindingFlags.GetProperty);
-                    var name = InvokeMemberIfNonNull(current, "Name", BindingFlags.GetProperty);
+                    var folderType = InvokeMember(current, "DefaultItemType", BindingFlags.GetProperty);
+                    var id = InvokeMember(current, "EntryID", BindingFlags.GetProperty);
+                    var name = InvokeMember(current, "Name", BindingFlags.GetProperty);
                     // A default item type of 1 marks a folder that holds appointments.
                     if ((int)folderType == 1)
                     {
@@ -277,7 +276,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             Id = id.ToString()
                         });
                     }
-                    var nextFolder = InvokeMemberIfNonNull(current, "Folders", BindingFlags.GetProperty);
+                    var nextFolder = InvokeMember(current, "Folders", BindingFlags.GetProperty);
                     if ((int)folderType == 1 || depth <= 1)
                     {
                         GetAllOutlookCalendarFolders(returnValue, string.IsNullOrEmpty(pathName) ? name.ToString() : pathName + @"\" + name, nextFolder, depth + 1);
@@ -292,7 +291,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     // Release and advance in finally, so the loop still moves on after an error.
                     Marshal.ReleaseComObject(current);
-                    current = InvokeMemberIfNonNull(folder, "Next", BindingFlags.InvokeMethod);
+                    current = InvokeMember(folder, "Next", BindingFlags.InvokeMethod);
                 }
             }
         }
@@ -300,7 +299,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// <summary>
         /// Late-bound member access by name through reflection over the COM object's runtime type.
         /// </summary>
-        private static object InvokeMemberIfNonNull(object value, string name, BindingFlags bindingFlags, params object[] args)
+        private static object InvokeMember(object value, string name, BindingFlags bindingFlags, params object[] args)
         {
             return value.GetType().InvokeMember(
                 name, 

@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar;
 public class OutlookCalendarLoaderPlugin
 {
     private readonly ITranslator _translator;
-    private const string OutlookTranslationDomain = "ManicTime.Plugin.OutlookCalendar.Name";
+    private const string PluginName = "ManicTime.Plugin.OutlookCalendar.Name";
 
     /// <summary>
     /// The source type and the timeline type share one string. Every registration below is keyed by
@@ -58,7 +58,7 @@ public class OutlookCalendarLoaderPlugin
             new OutlookCalendarTimeline(
                 timelineType,
                 TimelineTypeName,
-                OutlookTranslationDomain,
+                PluginName,
                 timeline => timeline.TimelineType.GetDefaultDisplayName()
             ));
         // Each entity of this timeline is a SingleGroupActivity.
@@ -68,7 +68,7 @@ public class OutlookCalendarLoaderPlugin
         sourceTypeRegistry.RegisterSourceType(
             new SourceType(
                 TimelineTypeName,
-                () => _translator.GetTranslation(OutlookTranslationDomain),
+                () => _translator.GetTranslation(PluginName),
                 4)
                 .WithHelpTopic(WebTopics.HelpAddOutlookTimeline)
                 .WithIcon32Path("pack://application:,,,/" + ResourceLocator.ExecutingAssemblyAlias + ";component/Resources/outlook-Logo.png")

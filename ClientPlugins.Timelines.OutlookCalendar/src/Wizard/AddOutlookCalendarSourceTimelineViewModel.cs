@@ -163,7 +163,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
         {
             // The checks and the submit run on the UI dispatcher because they read and set bound
             // properties; Task.Run only keeps the caller from blocking while waiting for it.
-            var result = Application.Current.Dispatcher.Invoke(() =>
+            return Application.Current.Dispatcher.Invoke(() =>
             {
                 // An empty or non-integer interval, including one too large for an int, is
                 // replaced with 14 before submitting, so the int.Parse in SubmitButtonClicked gets
@@ -181,7 +181,6 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
                 }
                 return true;
             });
-            return result;
         });
     }
 
@@ -220,10 +219,9 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             OutlookCalendarTimeline timeline;
             if (State.EditedTimeline == null)
             {
-                // The same component namespace is passed as both factory arguments and set as the
-                // source type.
-                timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarDayViewLoader.ComponentNamespace, OutlookCalendarDayViewLoader.ComponentNamespace);
-                timeline.SourceTypeName = OutlookCalendarDayViewLoader.ComponentNamespace;
+                // The timeline type name is passed as both factory arguments.
+                timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarLoaderPlugin.TimelineTypeName, OutlookCalendarLoaderPlugin.TimelineTypeName);
+                timeline.SourceTypeName = OutlookCalendarLoaderPlugin.SourceTypeName;
             }
             else
             {
