@@ -41,7 +41,7 @@ namespace Plugins.Acrobat
             object comAcroAppInstance = null;
             object comAcAVDoc = null;
             object comAcPDDoc = null;
-            object comAcroPDDoc = null;
+            object comJSObject = null;
             object documentPath = null;
 
             try
@@ -49,8 +49,8 @@ namespace Plugins.Acrobat
                 comAcroAppInstance = Activator.CreateInstance(Type.GetTypeFromProgID(@"AcroExch.App"));
                 comAcAVDoc = InvokeOnCOMObject(comAcroAppInstance, @"GetActiveDoc", BindingFlags.InvokeMethod, null);
                 comAcPDDoc = InvokeOnCOMObject(comAcAVDoc, @"GetPDDoc", BindingFlags.InvokeMethod);
-                comAcroPDDoc = InvokeOnCOMObject(comAcPDDoc, @"GetJSObject", BindingFlags.InvokeMethod);
-                documentPath = InvokeOnCOMObject(comAcroPDDoc, @"DocumentPathProperty", BindingFlags.GetProperty);
+                comJSObject = InvokeOnCOMObject(comAcPDDoc, @"GetJSObject", BindingFlags.InvokeMethod);
+                documentPath = InvokeOnCOMObject(comJSObject, @"DocumentPathProperty", BindingFlags.GetProperty);
                 if (documentPath != null)
                 {
                     var uriPathString = documentPath.ToString();
@@ -77,8 +77,8 @@ namespace Plugins.Acrobat
             }
             finally
             {
-                if (comAcroPDDoc != null)
-                    Marshal.ReleaseComObject(comAcroPDDoc);
+                if (comJSObject != null)
+                    Marshal.ReleaseComObject(comJSObject);
                 if (comAcPDDoc != null)
                     Marshal.ReleaseComObject(comAcPDDoc);
                 if (comAcAVDoc != null)

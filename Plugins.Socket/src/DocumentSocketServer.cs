@@ -52,16 +52,14 @@ namespace Plugins.Socket
         {
             string type = e.DocumentType;
 
-            var typeIsNull = type is null;
-            if (typeIsNull) // plain website
+            if (type is null) // plain website
             {
                 return fromWebsite(e);
             }
 
             var name = e.DocumentName ?? normalizeName(e.Document, type);
 
-            var isNameIsNull = name is null;
-            if (isNameIsNull)
+            if (name is null)
             {
                 return null;
             }
@@ -79,7 +77,7 @@ namespace Plugins.Socket
 
         private static DocumentInfo fromWebsite(BrowserMessage e)
         {
-            e.DocumentType = "web";
+            e.DocumentType = DocumentTypes.WEBSITE;
             e.Document = e.Url;
 
             return getDocumentFromBrowserMessage(e);
