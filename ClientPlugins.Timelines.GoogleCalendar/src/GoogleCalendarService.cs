@@ -99,13 +99,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 ApplicationName = Configurator.GoogleApplicationName,
             });
 
-            var request = await service.CalendarList.List().ExecuteAsync();
+            var calendarList = await service.CalendarList.List().ExecuteAsync();
 
             // A null calendarIds selects every calendar; an empty array selects none.
-            var calendarEntries = request.Items.Where(
+            var calendarEntries = calendarList.Items.Where(
                 x => calendarIds?.Contains(x.Id) ?? true);
 
-            var calendarEvents = new List<CalendarGroup>();
+            var calendarGroups = new List<CalendarGroup>();
 
 
             foreach (var calendarEntry in calendarEntries)
@@ -113,7 +113,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 // Events are requested one calendar at a time, in list order.
                 var events = await GetCalendarEvents(service, calendarEntry.Id, from, to);
                     
-                var calendarEvent = new CalendarGroup
+                var calendarGroup = new CalendarGroup
                 {
                     Id = calendarEntry.Id,
                     Title = calendarEntry.Summary,
@@ -121,10 +121,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     CalendarEvents = events.Items.Select(CalendarEvent.FromGoogleEvent).ToArray()
                 };
 
-                calendarEvents.Add(calendarEvent);
+                calendarGroups.Add(calendarGroup);
             }
             
-            return calendarEvents.ToArray();
+            return calendarGroups.ToArray();
         }
 
         public async Task<Events> GetCalendarEvents(CalendarService service,string calendarId, DateTime from, DateTime to)
@@ -149,8 +149,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 ApplicationName = Configurator.GoogleApplicationName,
             });
 
-            var request = await service.CalendarList.List().ExecuteAsync();
-            return request.Items.Select(ToGoogleCalendarListItem).ToArray() ;
+            var calendarList = await service.CalendarList.List().ExecuteAsync();
+            return calendarList.Items.Select(ToGoogleCalendarListItem).ToArray() ;
 
         }
 
